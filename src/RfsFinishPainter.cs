@@ -30,7 +30,7 @@ namespace RfsFinishPainter
 
         // 这两个可以分开存储
         [KSPField(isPersistant = true)]
-        public bool rfsSetFinish = true;
+        public bool rfsSetFinish = false;
         /// <summary>
         /// Finish and colour persist independently; each flag gates only its own properties in
         /// ApplyToMaterials, so clearing one leaves the other's saved values in place.
