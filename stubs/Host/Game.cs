@@ -19,14 +19,15 @@ namespace GameHost
         private static readonly List<GameObject> sceneObjects = new List<GameObject>();
         private static Vector2? press;
 
-        /// <summary>Loads every cfg file under GAME_FOLDER/GameData, and a blank texture for each png,
-        /// as the game does at start; a PluginData folder is a plug-in's own and is left alone.</summary>
+        /// <summary>Loads every cfg file under GAME_FOLDER/GameData in name order, and a blank texture
+        /// for each png, as the game does at start; a PluginData folder is a plug-in's own and is left
+        /// alone.</summary>
         public static void LoadGameFolder(string folder)
         {
             KSPUtil.ApplicationRootPath = Path.GetFullPath(folder) + Path.DirectorySeparatorChar;
             string data = Path.Combine(KSPUtil.ApplicationRootPath, "GameData");
             GameDatabase db = new GameDatabase();
-            foreach (string f in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
+            foreach (string f in Directory.GetFiles(data, "*", SearchOption.AllDirectories).OrderBy(x => x, StringComparer.Ordinal))
             {
                 string url = f.Substring(data.Length + 1).Replace('\\', '/');
                 if (url.Contains("/PluginData/")) continue;
