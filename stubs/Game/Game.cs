@@ -132,7 +132,7 @@ namespace KSP.UI.Screens
         internal Callback onTrue, onFalse;
         public ApplicationLauncher.AppScenes scenes;
         public Texture texture;
-        public bool on;
+        internal bool on;
 
         /// <summary>A click turns the button on (onTrue) or off (onFalse), as the toolbar does.</summary>
         internal void Click()

@@ -52,9 +52,8 @@ public class KSPAddon : Attribute
     public enum Startup { EditorAny, Flight }
 
     public readonly Startup startup;
-    public readonly bool once;
 
-    public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
+    public KSPAddon(Startup startup, bool once) { this.startup = startup; }
 }
 
 /// <summary>A module field the game loads from the part config; a persistent one is also saved with

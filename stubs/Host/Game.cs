@@ -257,7 +257,9 @@ namespace GameHost
 
         public static void Click(string text)
         {
-            Click(Window.FindIndex(c => c.text == text && (c.kind == "button" || c.kind == "toggle" || c.kind == "toolbar")));
+            int index = Window.FindIndex(c => c.text == text && (c.kind == "button" || c.kind == "toggle" || c.kind == "toolbar"));
+            if (index < 0) throw new ArgumentException("no button, toggle or toolbar segment '" + text + "' in the window");
+            Click(index);
         }
 
         public static void Click(int index)
