@@ -151,7 +151,10 @@ namespace GameHost
         {
             foreach (Material m in Materials(part))
                 foreach (KeyValuePair<string, string> v in node.values)
-                    if (m.HasProperty(Shader.PropertyToID(v.Key))) m.values[Shader.PropertyToID(v.Key)] = Parse(v.Value);
+                {
+                    int id = Shader.PropertyToID(v.Key);
+                    if (m.HasProperty(id)) m.values[id] = Parse(v.Value);
+                }
         }
 
         /// <summary>"r,g,b[,a]" is a colour, anything else a number.</summary>
