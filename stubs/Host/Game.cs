@@ -96,7 +96,8 @@ namespace GameHost
             ConfigNode cfg = GameDatabase.Instance.GetConfigNodes("PART").FirstOrDefault(n => n.GetValue("name") == name);
             if (cfg == null) throw new ArgumentException("no PART config " + name);
             ConfigNode[] modules = cfg.GetNodes("MODULE");
-            Type[] types = modules.Select(n => PluginTypes().FirstOrDefault(t => t.Name == n.GetValue("name")
+            List<Type> plugin = PluginTypes().ToList();
+            Type[] types = modules.Select(n => plugin.FirstOrDefault(t => t.Name == n.GetValue("name")
                 && typeof(PartModule).IsAssignableFrom(t)) ?? throw new ArgumentException("no module " + n.GetValue("name"))).ToArray();
             GameObject go = new GameObject(name);
             Part part = go.AddComponent<Part>();
@@ -119,13 +120,18 @@ namespace GameHost
         /// OnLoad.</summary>
         private static void LoadModule(PartModule m, ConfigNode node)
         {
-            foreach (FieldInfo f in m.GetType().GetFields())
+            foreach (FieldInfo f in Fields(m))
             {
                 string v = node.GetValue(f.Name);
-                if (v != null && f.GetCustomAttribute<KSPField>() != null)
-                    f.SetValue(m, Convert.ChangeType(v, f.FieldType, CultureInfo.InvariantCulture));
+                if (v != null) f.SetValue(m, Convert.ChangeType(v, f.FieldType, CultureInfo.InvariantCulture));
             }
             m.OnLoad(node);
+        }
+
+        /// <summary>The module's [KSPField]s.</summary>
+        private static IEnumerable<FieldInfo> Fields(PartModule m)
+        {
+            return m.GetType().GetFields().Where(f => f.GetCustomAttribute<KSPField>() != null);
         }
 
         /// <summary>Gives the part's own model fresh materials, with the properties and start values
@@ -215,11 +221,8 @@ namespace GameHost
                 {
                     ConfigNode mn = n.AddNode("MODULE");
                     mn.AddValue("name", m.GetType().Name);
-                    foreach (FieldInfo f in m.GetType().GetFields())
-                    {
-                        KSPField k = f.GetCustomAttribute<KSPField>();
-                        if (k != null && k.isPersistant) mn.AddValue(f.Name, f.GetValue(m));
-                    }
+                    foreach (FieldInfo f in Fields(m))
+                        if (f.GetCustomAttribute<KSPField>().isPersistant) mn.AddValue(f.Name, f.GetValue(m));
                 }
             }
             craft.Save(path);
@@ -316,8 +319,7 @@ namespace GameHost
                 "parent " + (p.parent == null ? "-" : Parts.IndexOf(p.parent).ToString()),
                 "sym " + string.Join(",", p.symmetryCounterparts.Select(x => Parts.IndexOf(x))) };
             foreach (PartModule m in p.Modules)
-                s.Add(m.GetType().Name + string.Concat(m.GetType().GetFields().Where(f => f.GetCustomAttribute<KSPField>() != null)
-                    .Select(f => " " + f.Name + "=" + Format(f.GetValue(m)))));
+                s.Add(m.GetType().Name + string.Concat(Fields(m).Select(f => " " + f.Name + "=" + Format(f.GetValue(m)))));
             foreach (Material m in Materials(p))
                 s.Add("material" + string.Concat(m.values.Select(v => " " + Shader.names[v.Key] + "=" + Format(v.Value))));
             return string.Join(" | ", s);
