@@ -726,7 +726,7 @@ namespace RfsFinishPainter
         {
             Color cc = new Color(Mathf.Clamp01(c.r), Mathf.Clamp01(c.g), Mathf.Clamp01(c.b));
             Color.RGBToHSV(cc, out pH, out pS, out pV);   // default (white) comes out hue 0 / sat 0
-            pBright = 1f; hexBuf = null; svHueKey = -1; eyedropExclude = null; SyncRgbBufs();
+            pBright = 1f; bufBright = null; hexBuf = null; svHueKey = -1; eyedropExclude = null; SyncRgbBufs();
         }
 
         // colour -> "#RRGGBB", channels clamped to 0-255.
@@ -778,7 +778,7 @@ namespace RfsFinishPainter
                 // textures.
                 Destroy(tex);
                 Color.RGBToHSV(c, out pH, out pS, out pV);
-                pBright = 1f;
+                pBright = 1f; bufBright = null;
                 hexBuf = null; svHueKey = -1; SyncRgbBufs();
                 // apply right away - a picked colour that isn't applied feels broken.
                 cuSetFinish = false; cuColored = true;

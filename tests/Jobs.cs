@@ -138,6 +138,9 @@ namespace Tests
             Assert.Equal("SR_Original", Switch(0, "SimpleRepaint"));
             Near(new Color(2f, 128 / 255f, 128 / 255f), Col(0));
             Assert.Equal(0.4f, Mat(0, "_Smoothness"));
+            // a swatch loads the picker at brightness 1, and the next frame keeps it there
+            Run("click Dark Red", "frames 1");
+            Near(new Color(0.47f, 0.078f, 0.078f), Col(0));
             Run("click Reset");
             Assert.Equal(Color.white, Col(1));
         }
@@ -151,8 +154,9 @@ namespace Tests
             Assert.Equal(Color.white, Col(1));
             Assert.Contains("Picked #00FF00 -> painted vessel (kept: Aero Wing)", Out);
 
-            Run("click Spot brush", "click pick", "screen 0000FF", "mouse 1 1");
+            Run("click Spot brush", "type " + (At("Brightness") + 1) + " 2", "click pick", "screen 0000FF", "mouse 1 1", "frames 1");
             Assert.Equal(new Color(0f, 1f, 0f), Col(2));
+            Assert.Equal("1.00", Text(At("Brightness") + 2));
             Run("hover 2", "key P");
             Assert.Equal(new Color(0f, 0f, 1f), Col(2));
             Assert.Equal(Color.white, Col(1));
