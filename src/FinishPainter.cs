@@ -602,8 +602,8 @@ namespace RfsFinishPainter
             }
 
             // brightness above 1 pushes the colour hotter than its own texture
-            float nb2 = SliderNum("Brightness", pBright, 0f, 2f, ref bufBright);
-            if (nb2 != pBright) { pBright = nb2; PreviewLive(false, true); }
+            float nBright = SliderNum("Brightness", pBright, 0f, 2f, ref bufBright);
+            if (nBright != pBright) { pBright = nBright; PreviewLive(false, true); }
 
             newName = GUILayout.TextField(newName);
             GUILayout.BeginHorizontal();
@@ -1116,16 +1116,16 @@ namespace RfsFinishPainter
         private bool ForceFinish(Part part, string name)
         {
             ModuleRfsCustom cu = part.Modules.GetModule<ModuleRfsCustom>();
-            bool hadDecal = cu != null && cu.rfsSetFinish;
-            // Clearing runs before the switch, and hadDecal is read before clearing, because after
-            // ClearFinish the flag no longer shows whether a custom finish was on.
+            bool hadCustomFinish = cu != null && cu.rfsSetFinish;
+            // Clearing runs before the switch, and hadCustomFinish is read before clearing, because
+            // after ClearFinish the flag no longer shows whether a custom finish was on.
             if (cu != null) cu.ClearFinish();    // real switching replaces the custom finish
 
             string resolved = ResolveFinishForPart(part, name);
             if (HasFinishModule(part))
             {
                 // after a custom finish, switch to another subtype first so the target is re-applied
-                if (hadDecal) SwitchPart(part, resolved == "Stock" ? "Default" : "Stock", FinishModuleId);
+                if (hadCustomFinish) SwitchPart(part, resolved == "Stock" ? "Default" : "Stock", FinishModuleId);
                 return SwitchPart(part, resolved, FinishModuleId);
             }
             // no B9 switch on this part: set the material values directly
