@@ -118,7 +118,7 @@ namespace RfsFinishPainter
                 ? GameDatabase.Instance.GetTexture("ReforgedMaterials/Switcher/icon", false) : null;
             // Falls back to a plain white icon when the texture is missing, so the button still
             // appears.
-            Texture icon = tex != null ? (Texture)tex : Texture2D.whiteTexture;
+            Texture icon = tex != null ? tex : Texture2D.whiteTexture;
             button = ApplicationLauncher.Instance.AddModApplication(
                 delegate { show = true; if (tab == 1) RefreshColors(); },
                 delegate { show = false; },
@@ -312,8 +312,7 @@ namespace RfsFinishPainter
         {
             // Falls back to gray when there are more names than colours.
             Swatch(i < colorCols.Count ? colorCols[i] : Color.gray);
-            string lbl = Pretty(colorNames[i]);
-            return GUILayout.Button(lbl, GUILayout.Height(30));
+            return GUILayout.Button(Pretty(colorNames[i]), GUILayout.Height(30));
         }
 
         private void DrawWindow(int id)
@@ -958,7 +957,7 @@ namespace RfsFinishPainter
         {
             colorNames.Clear(); colorCols.Clear();
 
-            // (1) config colour table, e.g. SimpleRepaint.cfg
+            // config colour table, e.g. SimpleRepaint.cfg
             if (GameDatabase.Instance != null)
             {
                 ConfigNode[] tables = GameDatabase.Instance.GetConfigNodes("SIMPLE_REPAINT_COLORS");
